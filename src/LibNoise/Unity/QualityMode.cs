@@ -1,0 +1,9 @@
+namespace LibNoise.Unity
+{
+    public enum QualityMode
+    {
+        Low,
+        Medium,
+        High
+    }
+}
