@@ -37,6 +37,7 @@ public struct Vector3i {
   public static Vector3i operator+(Vector3i lhs, int rhs) => new Vector3i(lhs.X + rhs, lhs.Y + rhs, lhs.Z + rhs);
   public static Vector3i operator-(Vector3i lhs, int rhs) => new Vector3i(lhs.X - rhs, lhs.Y - rhs, lhs.Z - rhs);
   public static Vector3i operator*(Vector3i lhs, int rhs) => new Vector3i(lhs.X * rhs, lhs.Y * rhs, lhs.Z * rhs);
+  public static Vector3 operator*(Vector3i lhs, float rhs) => new Vector3(lhs.X * rhs, lhs.Y * rhs, lhs.Z * rhs);
   public static Vector3i operator/(Vector3i lhs, int rhs) => new Vector3i(lhs.X / rhs, lhs.Y / rhs, lhs.Z / rhs);
   public static Vector3i operator<<(Vector3i lhs, int rhs) => new Vector3i(lhs.X << rhs, lhs.Y << rhs, lhs.Z << rhs);
   public static Vector3i operator>>(Vector3i lhs, int rhs) => new Vector3i(lhs.X >> rhs, lhs.Y >> rhs, lhs.Z >> rhs);
@@ -99,7 +100,7 @@ public class Octree {
 
   #region (Internal) Static helpers
 
-  private static readonly Vector3[] _sFaceNormals = { new Vector3(-1,  0,  0), new Vector3( 1,  0,  0), new Vector3( 0, -1,  0), new Vector3( 0,  1,  0), new Vector3( 0,  0, -1), new Vector3( 0,  0,  1), };
+  internal static readonly Vector3[] _sFaceNormals = { new Vector3(-1,  0,  0), new Vector3( 1,  0,  0), new Vector3( 0, -1,  0), new Vector3( 0,  1,  0), new Vector3( 0,  0, -1), new Vector3( 0,  0,  1), };
 
   public static Face Opposite(Face face) {
     switch (face) {

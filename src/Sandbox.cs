@@ -157,6 +157,57 @@ public class Sandbox : MonoBehaviour {
     return _octrees[index].Octree.FindDown(pos - (worldPos << Level), minLevel);
   }
 
+  /// <summary>
+  /// Steps a world-space ray through the block grid and reports the first block that is not air within
+  /// <paramref name="maxDistance"/>. A ray that starts on a cell's face belongs to the cell it moves into.
+  /// </summary>
+  public bool Raycast(Ray ray, float maxDistance, out Octree.RaycastHit hit) {
+    var size = 1 << Level;
+    // In block coordinates the ray moves by dir for each world unit along it.
+    var start = transform.InverseTransformPoint(ray.origin) * size;
+    var dir = transform.InverseTransformPoint(ray.origin + ray.direction) * size - start;
+    float[] o = { start.x, start.y, start.z }, d = { dir.x, dir.y, dir.z };
+    var cell = new int[3];
+    var next = new float[3];
+    var step = new float[3];
+    var face = 0;
+    var entered = float.NegativeInfinity;
+    for (var a = 0; a < 3; ++a) {
+      var rounded = (float) Math.Round(o[a]);
+      if (Math.Abs(o[a] - rounded) < 1e-4f) o[a] = rounded;
+      cell[a] = (int) Math.Floor(o[a]) - (d[a] < 0 && o[a] == rounded ? 1 : 0);
+      if (d[a] == 0) {
+        next[a] = step[a] = float.PositiveInfinity;
+        continue;
+      }
+      step[a] = Math.Abs(1 / d[a]);
+      next[a] = ((d[a] > 0 ? cell[a] + 1 : cell[a]) - o[a]) / d[a];
+      // The face the ray came in by is the one it crossed last, before the start.
+      var last = ((d[a] > 0 ? cell[a] : cell[a] + 1) - o[a]) / d[a];
+      if (last > entered) {
+        entered = last;
+        face = 2 * a + (d[a] > 0 ? 0 : 1);
+      }
+    }
+
+    var t = 0.0f;
+    while (t <= maxDistance) {
+      var pos = new Vector3i(cell[0], cell[1], cell[2]);
+      var node = FindRelative(pos, 0);
+      if (node != null && node.Value > 0) {
+        hit = new Octree.RaycastHit(ray.origin + ray.direction * t, transform.rotation * Octree._sFaceNormals[face], t, pos);
+        return true;
+      }
+      var axis = next[0] < next[1] ? (next[0] < next[2] ? 0 : 2) : (next[1] < next[2] ? 1 : 2);
+      t = next[axis];
+      next[axis] += step[axis];
+      cell[axis] += d[axis] > 0 ? 1 : -1;
+      face = 2 * axis + (d[axis] > 0 ? 0 : 1);
+    }
+    hit = new Octree.RaycastHit();
+    return false;
+  }
+
   private void PlaceTree(Random rand, Vector3i pos, int trunk, int leaves) {
     var trunkHeight = rand.Next(4, 7);
     PlaceBlock(pos + new Vector3i(-2, trunkHeight - 1, -2), pos + new Vector3i(3, trunkHeight + 1, 3), leaves, false);
