@@ -325,7 +325,7 @@ public class JobTests : SceneTest
         Assert.Equal(0, tree.Get(new Vector3i(1, 2, 2)));
         Assert.Equal(0, tree.FindDown(new Vector3i(1, 2, 3), 0).Level);
 
-        tree.Set(new Vector3i(0, 2, 2), new Vector3i(2, 4, 4), Stone);
+        for (var i = 0; i < 8; i++) tree.Set(new Vector3i(i & 1, 2 + (i >> 1 & 1), 2 + (i >> 2)), Stone);
         var merged = tree.FindDown(new Vector3i(1, 2, 3), 0);
         Assert.Equal(1, merged.Level);
         Assert.False(merged.HasChildren);
