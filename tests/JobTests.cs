@@ -131,9 +131,7 @@ public class JobTests : SceneTest
     {
         var controller = StartWithWands();
         var device = SteamVR_Controller.Input(1);
-        device.pressed.Add(EVRButtonId.k_EButton_ApplicationMenu);
-        Frames(1);
-        device.pressed.Clear();
+        PressMenu(device, 1);
         Aim(controller, 10, 5, 10);
         device.trigger = 1;
         Frames(1);
@@ -158,13 +156,7 @@ public class JobTests : SceneTest
         Sandbox.PlaceBlock(new Vector3i(10, 5, 14), new Vector3i(11, 6, 15), Stone, true);
         Sandbox.PlaceBlock(new Vector3i(10, 5, 20), new Vector3i(11, 6, 21), Stone, true);
         Sandbox.PlaceBlock(new Vector3i(10, 5, 30), new Vector3i(11, 6, 31), Stone, true); // beyond 2 units
-        device.pressed.Add(EVRButtonId.k_EButton_ApplicationMenu);
-        Frames(1);
-        device.pressed.Clear();
-        Frames(1);
-        device.pressed.Add(EVRButtonId.k_EButton_ApplicationMenu);
-        Frames(1);
-        device.pressed.Clear();
+        PressMenu(device, 2);
         Aim(controller, 10, 5, 10);
         device.trigger = 1;
         Frames(2);
@@ -186,13 +178,7 @@ public class JobTests : SceneTest
         var controller = StartWithWands();
         var device = SteamVR_Controller.Input(1);
         Sandbox.PlaceBlock(new Vector3i(0, 0, 20), new Vector3i(64, 16, 28), Stone, true);
-        for (var i = 0; i < 3; i++)
-        {
-            device.pressed.Add(EVRButtonId.k_EButton_ApplicationMenu);
-            Frames(1);
-            device.pressed.Clear();
-            Frames(1);
-        }
+        PressMenu(device, 3);
         Aim(controller, 10, 5, 8);
         device.trigger = 1;
         Frames(1);
@@ -231,10 +217,7 @@ public class JobTests : SceneTest
         var colors = new[] { new Color(0, 1, 0, 0.25f), new Color(0, 0, 1, 0.25f), new Color(1, 0, 0, 0.25f), new Color(1, 1, 1, 0.25f) };
         foreach (var color in colors)
         {
-            device.pressed.Add(EVRButtonId.k_EButton_ApplicationMenu);
-            Frames(1);
-            device.pressed.Clear();
-            Frames(1);
+            PressMenu(device, 1);
             Assert.Equal(color, renderer.material.color);
             Assert.Equal(!color.Equals(colors[2]), preview.enabled);
         }

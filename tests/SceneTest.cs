@@ -42,6 +42,20 @@ public abstract class SceneTest : IDisposable
         return Sandbox.TrackedDevicesParent.GetComponentsInChildren<SteamVR_TrackedObject>()[1];
     }
 
+    /// <summary>
+    /// Presses and releases the menu button, a frame each, to step the wand's mode.
+    /// </summary>
+    protected static void PressMenu(SteamVR_Controller.Device device, int times)
+    {
+        for (var i = 0; i < times; i++)
+        {
+            device.pressed.Add(Valve.VR.EVRButtonId.k_EButton_ApplicationMenu);
+            Frames(1);
+            device.pressed.Clear();
+            Frames(1);
+        }
+    }
+
     protected int BlockAt(int x, int y, int z) => Sandbox.FindRelative(new Vector3i(x, y, z), 0).Value;
 
     protected OctreeRoot Root(int x, int y, int z) =>
