@@ -32,6 +32,7 @@ public class JobTests : SceneTest
         int trunk = Block.Get("trunk").Index, leaves = Block.Get("leaves").Index;
         var heights = new System.Collections.Generic.HashSet<int>();
         var trees = new System.Collections.Generic.List<Vector3i>();
+        var grassTops = 0;
         for (var x = 0; x < 64; x++)
             for (var z = 0; z < 64; z++)
             {
@@ -41,6 +42,7 @@ public class JobTests : SceneTest
                 heights.Add(stones);
                 Assert.True(stones > 0);
                 Assert.True(ground.Skip(stones).SkipWhile(b => b == dirt).Count() <= 1); // one grass layer
+                if (ground.Length < 16 && ground[^1] == grass && ground[^2] == dirt) grassTops++;
                 Assert.DoesNotContain(column.Skip(ground.Length), b => b == stone || b == dirt || b == grass);
                 var trunkHeight = column.Count(b => b == trunk);
                 if (trunkHeight == 0 || column[ground.Length] != trunk) continue;
@@ -48,6 +50,7 @@ public class JobTests : SceneTest
                 trees.Add(new Vector3i(x, 0, z));
             }
         Assert.True(heights.Count > 2);
+        Assert.True(grassTops > 64 * 64 / 2);
         Assert.InRange(trees.Count, 1, 64);
         Assert.All(trees, a => Assert.All(trees.Where(b => b != a), b => Assert.True((a - b).Dot(a - b) > 64)));
         Assert.Contains(Enumerable.Range(0, 64 * 16 * 64), i => BlockAt(i % 64, i / 64 % 16, i / 1024) == leaves);
