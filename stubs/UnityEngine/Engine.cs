@@ -90,7 +90,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Closes the player: destroys every object, so that OnDestroy runs, and leaves an empty scene.
+        /// Closes the player: destroys every object, so that OnDestroy runs, and leaves an empty scene;
+        /// the VR stand-in forgets its devices, as a new run starts with none.
         /// </summary>
         public static void Quit()
         {
