@@ -267,8 +267,7 @@ public class JobTests : SceneTest
     [Fact]
     public void EditAtARootBorderRebuildsTheNeighbourWithoutTheHiddenFace()
     {
-        Sandbox = Scene.Build(SavePath);
-        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
+        StartEmpty();
         Sandbox.PlaceBlock(new Vector3i(7, 4, 4), new Vector3i(8, 5, 5), Stone, true);
         Frames(1);
         Assert.Equal(6, Quads(Root(0, 0, 0)));

@@ -40,8 +40,7 @@ public class RuleTests : SceneTest
     [Fact]
     public void MeshesShareCornersAndLeaveOutHiddenFaces()
     {
-        Sandbox = Scene.Build(SavePath);
-        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
+        StartEmpty();
         Sandbox.PlaceBlock(new Vector3i(2, 2, 2), new Vector3i(3, 3, 3), Stone, true);
         Frames(1);
         var mesh = Root(0, 0, 0).GetComponent<MeshFilter>().sharedMesh;
@@ -62,8 +61,7 @@ public class RuleTests : SceneTest
     [Fact]
     public void RaycastReportsTheFirstBlockAndMissesAirAndTheWorldEdge()
     {
-        Sandbox = Scene.Build(SavePath);
-        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
+        StartEmpty();
         Sandbox.PlaceBlock(new Vector3i(10, 5, 10), new Vector3i(11, 6, 11), Stone, true);
         Sandbox.transform.position = new Vector3(1, 2, 3);
         Sandbox.transform.localScale = Vector3.one * 2;
@@ -89,8 +87,7 @@ public class RuleTests : SceneTest
     [Fact]
     public void GrenadeBouncesOffSlowHitsAndIsRemovedBelowTheWorld()
     {
-        Sandbox = Scene.Build(SavePath);
-        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
+        StartEmpty();
         Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(8, 1, 64), Stone, true);
         var falling = Object.Instantiate(Sandbox.ExplosivePrefab).GetComponent<Explosive>();
         var bouncing = Object.Instantiate(Sandbox.ExplosivePrefab).GetComponent<Explosive>();

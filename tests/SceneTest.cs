@@ -31,13 +31,21 @@ public abstract class SceneTest : IDisposable
     }
 
     /// <summary>
+    /// Starts the scene and clears its world to air.
+    /// </summary>
+    protected void StartEmpty()
+    {
+        Sandbox = Scene.Build(SavePath);
+        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
+    }
+
+    /// <summary>
     /// Starts on an empty world and runs past the first controller scan, so that both controllers
     /// have their Wand; returns the first controller.
     /// </summary>
     protected SteamVR_TrackedObject StartWithWands()
     {
-        Sandbox = Scene.Build(SavePath);
-        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
+        StartEmpty();
         Frames(32);
         return Sandbox.TrackedDevicesParent.GetComponentsInChildren<SteamVR_TrackedObject>()[1];
     }
