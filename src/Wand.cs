@@ -272,8 +272,8 @@ public class Wand : MonoBehaviour
 
     private void OnDestroy()
     {
-        Destroy(_crosshair);
-        Destroy(_preview);
+        Destroy(_crosshair.gameObject);
+        Destroy(_preview.gameObject);
         _crosshair = null;
         _preview = null;
     }
