@@ -1,22 +1,17 @@
-// The start: plays the engine's part for the sandbox. It builds the scene that a scene file would hold,
-// runs frames in real time for a few seconds, then quits as closing the player would, so that the world
-// is saved to world.dat in the working directory.
+// The start: plays the engine's part. It builds the scene, runs 90 frames of 1/30 s in about as long,
+// then quits as closing the player would, which saves the world to world.dat.
 using System;
-using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
 using Valve.VR;
 
 public static class Scene
 {
-    /// <summary>
-    /// Builds the scene: the Sandbox with its prefabs, and the tracked devices (the head-mounted display
-    /// at index 0, controllers at 1 and 2). The Sandbox wakes once its fields are filled.
-    /// </summary>
+    // The Sandbox with its prefabs, and the tracked devices: the head-mounted display at index 0,
+    // controllers at 1 and 2. The Sandbox is copied into the scene, and wakes, once its fields are filled.
     public static Sandbox Build(string savePath = null)
     {
-        var sandboxObject = new GameObject("Sandbox");
-        sandboxObject.SetActive(false);
+        var sandboxObject = Engine.CreatePrefab("Sandbox");
         var sandbox = sandboxObject.AddComponent<Sandbox>();
         if (savePath != null) sandbox.SavePath = savePath;
         sandbox.Material = new Material();
@@ -45,8 +40,7 @@ public static class Scene
         AddDevice(devices, "Left controller", 1, TrackedDeviceClass.Controller).AddComponent<MeshRenderer>();
         AddDevice(devices, "Right controller", 2, TrackedDeviceClass.Controller).AddComponent<MeshRenderer>();
 
-        sandboxObject.SetActive(true);
-        return sandbox;
+        return UnityEngine.Object.Instantiate(sandboxObject).GetComponent<Sandbox>();
     }
 
     private static GameObject AddDevice(GameObject parent, string name, uint index, TrackedDeviceClass deviceClass)
@@ -68,15 +62,12 @@ public static class Program
     public static void Main()
     {
         var sandbox = Scene.Build();
-        const int framesPerSecond = 30;
-        var clock = Stopwatch.StartNew();
-        for (var frame = 1; frame <= 3 * framesPerSecond; frame++)
+        for (var frame = 0; frame < 90; frame++)
         {
-            Engine.Step(1f / framesPerSecond);
-            var ahead = (double)frame / framesPerSecond - clock.Elapsed.TotalSeconds;
-            if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            Engine.Step(1f / 30);
+            Thread.Sleep(1000 / 30);
         }
         Engine.Quit();
-        Console.WriteLine($"Ran {3 * framesPerSecond} frames; the world is saved to {sandbox.SavePath}.");
+        Console.WriteLine($"Ran 90 frames; the world is saved to {sandbox.SavePath}.");
     }
 }

@@ -167,33 +167,5 @@ public class MeshGenerator
     }
 }
 
-/// <summary>
-/// One corner of a quad: its grid position, the face it belongs to and the face's image value. Corners
-/// that agree in all three are equal, so the quads that meet there share one vertex.
-/// </summary>
-public struct Vertex
-{
-    public readonly Vector3i Position;
-    public readonly Octree.Face Face;
-    public readonly int Value;
-
-    public Vertex(Vector3i position, Octree.Face face, int value)
-    {
-        Position = position;
-        Face = face;
-        Value = value;
-    }
-
-    public override bool Equals(object obj)
-    {
-        if (!(obj is Vertex))
-            return false;
-        var other = (Vertex)obj;
-        return Position == other.Position && Face == other.Face && Value == other.Value;
-    }
-
-    public override int GetHashCode()
-    {
-        return (Position.GetHashCode() * 397) ^ ((int)Face * 31) ^ Value;
-    }
-}
+// A quad's corner; corners equal in all three share one vertex.
+public readonly record struct Vertex(Vector3i Position, Octree.Face Face, int Value);

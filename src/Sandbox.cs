@@ -157,10 +157,8 @@ public class Sandbox : MonoBehaviour {
     return _octrees[index].Octree.FindDown(pos - (worldPos << Level), minLevel);
   }
 
-  /// <summary>
-  /// Steps a world-space ray through the block grid and reports the first block that is not air within
-  /// <paramref name="maxDistance"/>. A ray that starts on a cell's face belongs to the cell it moves into.
-  /// </summary>
+  // Steps a ray through the block grid to the first block that is not air within maxDistance. A ray that
+  // starts on a cell's face belongs to the cell it moves into.
   public bool Raycast(Ray ray, float maxDistance, out Octree.RaycastHit hit) {
     var size = 1 << Level;
     // In block coordinates the ray moves by dir for each world unit along it.

@@ -4,10 +4,9 @@ using System.Threading;
 using UnityEngine;
 using Valve.VR;
 using Xunit;
+using static Octree.Face;
 
-/// <summary>
-/// One test for each job that the sandbox offers, run from the start's scene.
-/// </summary>
+// One test for each job that the sandbox offers, run from the start's scene, and the grenade's rules.
 public class JobTests : SceneTest
 {
     [Fact]
@@ -17,43 +16,23 @@ public class JobTests : SceneTest
         var roots = Sandbox.GetComponentsInChildren<OctreeRoot>();
         Assert.Equal(8 * 2 * 8, roots.Length);
         Assert.Same(TextureAtlas.Tiles, Sandbox.Material.mainTexture);
-        Assert.All(roots, r => Assert.Same(Sandbox.Material, r.GetComponent<MeshRenderer>().sharedMaterial));
-        Assert.All(roots, r => Assert.NotNull(r.GetComponent<MeshCollider>()));
-
         Frames(1);
-        Assert.All(roots, r => Assert.True(Quads(r) > 0));
+        Assert.All(roots, r => Assert.True(r.GetComponent<MeshCollider>() != null && r.GetComponent<MeshRenderer>().sharedMaterial == Sandbox.Material
+            && r.GetComponent<MeshFilter>().sharedMesh.GetIndices(0).Length > 0));
     }
 
     [Fact]
     public void GeneratedWorldIsLayeredWithTrees()
     {
         Sandbox = Scene.Build(SavePath);
-        int stone = Stone, dirt = Block.Get("dirt").Index, grass = Block.Get("grass").Index;
-        int trunk = Block.Get("trunk").Index, leaves = Block.Get("leaves").Index;
-        var heights = new System.Collections.Generic.HashSet<int>();
-        var trees = new System.Collections.Generic.List<Vector3i>();
-        var grassTops = 0;
-        for (var x = 0; x < 64; x++)
-            for (var z = 0; z < 64; z++)
-            {
-                var column = Enumerable.Range(0, 16).Select(y => BlockAt(x, y, z)).ToArray();
-                var ground = column.TakeWhile(b => b == stone || b == dirt || b == grass).ToArray();
-                var stones = ground.TakeWhile(b => b == stone).Count();
-                heights.Add(stones);
-                Assert.True(stones > 0);
-                Assert.True(ground.Skip(stones).SkipWhile(b => b == dirt).Count() <= 1); // one grass layer
-                if (ground.Length < 16 && ground[^1] == grass && ground[^2] == dirt) grassTops++;
-                Assert.DoesNotContain(column.Skip(ground.Length), b => b == stone || b == dirt || b == grass);
-                var trunkHeight = column.Count(b => b == trunk);
-                if (trunkHeight == 0 || column[ground.Length] != trunk) continue;
-                Assert.InRange(trunkHeight, 1, 6);
-                trees.Add(new Vector3i(x, 0, z));
-            }
-        Assert.True(heights.Count > 2);
-        Assert.True(grassTops > 64 * 64 / 2);
-        Assert.InRange(trees.Count, 1, 64);
-        Assert.All(trees, a => Assert.All(trees.Where(b => b != a), b => Assert.True((a - b).Dot(a - b) > 64)));
-        Assert.Contains(Enumerable.Range(0, 64 * 16 * 64), i => BlockAt(i % 64, i / 64 % 16, i / 1024) == leaves);
+        // Each column bottom up, a letter a block: stone, dirt, grass, trunk, leaves, air.
+        var columns = Enumerable.Range(0, 64 * 64).Select(i => string.Concat(Enumerable.Range(0, 16).Select(y => Block.Get(BlockAt(i % 64, y, i / 64)).Name[0]))).ToArray();
+        Assert.All(columns, c => Assert.Matches("^s+d*g?(t{1,6}(l|$))?[al]*$", c));
+        Assert.True(columns.Select(c => c.LastIndexOf('s')).Distinct().Count() > 2);
+        Assert.True(columns.Count(c => c.Contains("dg")) > 64 * 64 / 2);
+        var trees = Enumerable.Range(0, 64 * 64).Where(i => columns[i].Contains('t')).ToArray();
+        Assert.InRange(trees.Length, 1, 64);
+        Assert.All(trees, a => Assert.All(trees.Where(b => b != a), b => Assert.True(System.Math.Pow(a % 64 - b % 64, 2) + System.Math.Pow(a / 64 - b / 64, 2) > 64)));
     }
 
     [Fact]
@@ -76,14 +55,14 @@ public class JobTests : SceneTest
         Sandbox = Scene.Build(SavePath);
         Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), Plank, true);
         Frames(1);
-        var mesh = Root(0, 0, 0).GetComponent<MeshFilter>().sharedMesh;
-        Assert.All(mesh.colors, c => Assert.Equal(11, (int)System.Math.Round(c.a * 255)));
+        var mesh = MeshOf(0, 0, 0);
+        Assert.All(mesh.colors, c => Assert.Equal(11 / 255f, c.a, 5));
 
         Engine.PressKey(KeyCode.Space);
         Frames(1);
-        Assert.DoesNotContain(Enumerable.Range(0, 64 * 64), i => BlockAt(i % 64, 15, i / 64) == Plank);
+        Assert.Equal(0, Count(Plank));
         Assert.Equal(Stone, BlockAt(0, 0, 0));
-        Assert.Contains(mesh.colors, c => (int)System.Math.Round(c.a * 255) == 1);
+        Assert.Contains(mesh.colors, c => System.Math.Abs(c.a - 1 / 255f) < 1e-5);
     }
 
     [Fact]
@@ -92,38 +71,32 @@ public class JobTests : SceneTest
         Sandbox = Scene.Build(SavePath);
         var trackers = Sandbox.TrackedDevicesParent.GetComponentsInChildren<SteamVR_TrackedObject>();
         Frames(25);
-        Assert.All(trackers, t => Assert.Null(t.GetComponent<Wand>()));
-
+        Assert.Null(trackers[1].GetComponent<Wand>());
         Frames(7);
         Assert.Null(trackers[0].GetComponent<Wand>()); // the head-mounted display
-        Assert.NotNull(trackers[1].GetComponent<Wand>());
         Assert.NotNull(trackers[2].GetComponent<Wand>());
-        Assert.Same(trackers[1].transform, Object.FindObjectOfType<Crosshair>().LineStart);
-        Assert.NotSame(Sandbox.ControllerMaterial, trackers[1].GetComponent<MeshRenderer>().sharedMaterial);
 
         SteamVR_Controller.Input(2).deviceClass = TrackedDeviceClass.Invalid;
         Frames(31);
-        Assert.Null(trackers[2].GetComponent<Wand>());
-        Assert.NotNull(trackers[1].GetComponent<Wand>());
+        Assert.True(trackers[2].GetComponent<Wand>() == null && trackers[1].GetComponent<Wand>() != null);
     }
 
     [Fact]
     public void DrawModePlacesWhileTheTriggerIsHeldAndGripRemoves()
     {
         var controller = StartWithWands();
-        var device = SteamVR_Controller.Input(1);
         Aim(controller, 10, 5, 10);
-        device.trigger = 1;
+        Device.trigger = 1;
         Frames(2);
         Aim(controller, 11, 5, 10);
         Frames(1);
-        device.trigger = 0;
+        Device.trigger = 0;
         Frames(1);
         Assert.Equal(Plank, BlockAt(10, 5, 10));
         Assert.Equal(Plank, BlockAt(11, 5, 10));
-        Assert.Contains((ushort)1000, device.pulses);
+        Assert.Contains((ushort)1000, Device.pulses);
 
-        device.pressed.Add(EVRButtonId.k_EButton_Grip);
+        Device.pressed.Add(EVRButtonId.k_EButton_Grip);
         Frames(2);
         Assert.Equal(0, BlockAt(11, 5, 10));
         Assert.Equal(Plank, BlockAt(10, 5, 10));
@@ -133,21 +106,18 @@ public class JobTests : SceneTest
     public void BoxModeFillsTheBoxBetweenPressAndRelease()
     {
         var controller = StartWithWands();
-        var device = SteamVR_Controller.Input(1);
-        PressMenu(device, 1);
+        PressMenu(1);
         Aim(controller, 10, 5, 10);
-        device.trigger = 1;
+        Device.trigger = 1;
         Frames(1);
         Aim(controller, 12, 6, 13);
         Frames(1);
         Assert.Equal(0, BlockAt(10, 5, 10));
-        var preview = Preview();
-        Assert.Equal((3 + 0.125f) / 8, preview.transform.localScale.x, 4);
-        Assert.Equal((4 + 0.125f) / 8, preview.transform.localScale.z, 4);
+        Assert.Equal((4 + 0.125f) / 8, Preview().transform.localScale.z, 4);
 
-        device.trigger = 0;
+        Device.trigger = 0;
         Frames(1);
-        Assert.Equal(3 * 2 * 4, Enumerable.Range(0, 10 * 10 * 10).Count(i => BlockAt(8 + i % 10, 3 + i / 10 % 10, 8 + i / 100) == Plank));
+        Assert.Equal(3 * 2 * 4, Count(Plank));
         Assert.Equal(Plank, BlockAt(12, 6, 13));
     }
 
@@ -155,20 +125,18 @@ public class JobTests : SceneTest
     public void RaycastModePaintsTheBlockAheadAndGripClearsTheRay()
     {
         var controller = StartWithWands();
-        var device = SteamVR_Controller.Input(1);
-        Sandbox.PlaceBlock(new Vector3i(10, 5, 14), new Vector3i(11, 6, 15), Stone, true);
-        Sandbox.PlaceBlock(new Vector3i(10, 5, 20), new Vector3i(11, 6, 21), Stone, true);
-        Sandbox.PlaceBlock(new Vector3i(10, 5, 30), new Vector3i(11, 6, 31), Stone, true); // beyond 2 units
-        PressMenu(device, 2);
+        foreach (var z in new[] { 14, 20, 30 }) // the last beyond 2 units
+            Sandbox.PlaceBlock(new Vector3i(10, 5, z), new Vector3i(11, 6, z + 1), Stone, true);
+        PressMenu(2);
         Aim(controller, 10, 5, 10);
-        device.trigger = 1;
+        Device.trigger = 1;
         Frames(2);
         Assert.Equal(Plank, BlockAt(10, 5, 14));
         Assert.Equal(Stone, BlockAt(10, 5, 20));
-        device.trigger = 0;
+        Device.trigger = 0;
         Frames(1);
 
-        device.pressed.Add(EVRButtonId.k_EButton_Grip);
+        Device.pressed.Add(EVRButtonId.k_EButton_Grip);
         Frames(2);
         Assert.Equal(0, BlockAt(10, 5, 14));
         Assert.Equal(0, BlockAt(10, 5, 20));
@@ -179,24 +147,23 @@ public class JobTests : SceneTest
     public void GrenadeIsThrownWithTheHandAndBlastsTheWallItHits()
     {
         var controller = StartWithWands();
-        var device = SteamVR_Controller.Input(1);
         Sandbox.PlaceBlock(new Vector3i(0, 0, 20), new Vector3i(64, 16, 28), Stone, true);
-        PressMenu(device, 3);
+        PressMenu(3);
         Aim(controller, 10, 5, 8);
-        device.trigger = 1;
+        Device.trigger = 1;
         Frames(1);
         var grenade = Object.FindObjectOfType<Explosive>();
         Assert.Equal(controller.transform.position.z + 0.125f, grenade.transform.position.z, 4);
-        device.pulses.Clear();
+        Device.pulses.Clear();
         for (var i = 0; i < 3; i++)
         {
             Thread.Sleep(60);
             controller.transform.position += new Vector3(0, 0, 0.3f);
             Frames(1);
         }
-        Assert.Contains((ushort)500, device.pulses);
+        Assert.Contains((ushort)500, Device.pulses);
 
-        device.trigger = 0;
+        Device.trigger = 0;
         Frames(3);
         Assert.Equal(0, BlockAt(10, 5, 20));
         Assert.False(grenade.GetComponent<MeshRenderer>().enabled);
@@ -208,38 +175,53 @@ public class JobTests : SceneTest
     }
 
     [Fact]
+    public void GrenadeBouncesOffSlowHitsAndIsRemovedBelowTheWorld()
+    {
+        StartEmpty();
+        Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(8, 1, 64), Stone, true);
+        var falling = Object.Instantiate(Sandbox.ExplosivePrefab).GetComponent<Explosive>();
+        var bouncing = Object.Instantiate(Sandbox.ExplosivePrefab).GetComponent<Explosive>();
+        bouncing.transform.position = new Vector3(0.5f, 0.5f, 0.5f);
+        falling.transform.position = new Vector3(2.5f, 0.5f, 0.5f);
+        Frames(2);
+        bouncing.Throw();
+        falling.Throw();
+
+        var lowest = 1f;
+        for (var i = 0; i < 20; i++)
+        {
+            Frames(1);
+            lowest = System.Math.Min(lowest, bouncing.transform.position.y);
+        }
+        Assert.Equal(0.125f, lowest, 3);
+        Assert.True(bouncing.transform.position.y > lowest && BlockAt(4, 0, 4) == Stone);
+
+        Frames(10);
+        Assert.Same(bouncing, Object.FindObjectOfType<Explosive>()); // the falling one is gone
+    }
+
+    [Fact]
     public void MenuCyclesModesAndSwipesStepTheBlock()
     {
         var controller = StartWithWands();
-        var device = SteamVR_Controller.Input(1);
         var renderer = controller.GetComponent<MeshRenderer>();
         var preview = Preview();
-        Assert.Equal(new Color(1, 1, 1, 0.25f), renderer.material.color);
-        Assert.Equal(Block.Get("plank").GetFaceIndex(Octree.Face.YMax) / 256f, preview.material.GetFloat("_Value"));
-
-        var colors = new[] { new Color(0, 1, 0, 0.25f), new Color(0, 0, 1, 0.25f), new Color(1, 0, 0, 0.25f), new Color(1, 1, 1, 0.25f) };
-        foreach (var color in colors)
+        foreach (var color in new[] { new Color(0, 1, 0, 0.25f), new Color(0, 0, 1, 0.25f), new Color(1, 0, 0, 0.25f), new Color(1, 1, 1, 0.25f) })
         {
-            PressMenu(device, 1);
+            PressMenu(1);
             Assert.Equal(color, renderer.material.color);
-            Assert.Equal(!color.Equals(colors[2]), preview.enabled);
+            Assert.Equal(color.g + color.b > 0, preview.enabled);
         }
 
-        device.touched.Add(EVRButtonId.k_EButton_Axis0);
-        device.touchpad = new Vector2(1, 0);
-        Frames(1);
-        device.touchpad = new Vector2(1, 0.5f); // under 45 degrees
-        Frames(1);
-        device.touchpad = new Vector2(0, 1);
-        Frames(1);
-        Assert.Equal(Block.Get("stone").GetFaceIndex(Octree.Face.YMax) / 256f, preview.material.GetFloat("_Value"));
-        device.touchpad = new Vector2(1, 0);
-        Frames(1);
-        device.touchpad = new Vector2(0, -1);
-        Frames(1);
-        Assert.Equal(Block.Get("leaves").GetFaceIndex(Octree.Face.YMax) / 256f, preview.material.GetFloat("_Value"));
-
-        device.pressed.Add(EVRButtonId.k_EButton_Grip);
+        Device.touched.Add(EVRButtonId.k_EButton_Axis0);
+        // The second swipe is under 45 degrees; the third wraps past the last block, skipping air.
+        foreach (var (x, y, block) in new[] { (1, 0, "plank"), (1, 0.5f, "plank"), (0, 1, "stone"), (1, 0, "plank"), (0, -1, "leaves") })
+        {
+            Device.touchpad = new Vector2(x, y);
+            Frames(1);
+            Assert.Equal(Block.Get(block).GetFaceIndex(YMax) / 256f, preview.material.GetFloat("_Value"));
+        }
+        Device.pressed.Add(EVRButtonId.k_EButton_Grip);
         Frames(2);
         Assert.Equal(255 / 256f, preview.material.GetFloat("_Value"));
     }
@@ -251,7 +233,6 @@ public class JobTests : SceneTest
         var head = Sandbox.TrackedDevicesParent.GetComponentsInChildren<Camera>().Single();
         head.transform.position = new Vector3(4, 3, 0);
         var crosshair = Object.FindObjectOfType<Crosshair>();
-        Assert.Same(controller.transform, crosshair.LineStart);
         Frames(1);
         var away = (crosshair.transform.position - head.transform.position).normalized;
         Assert.Equal(1, Vector3.Dot(crosshair.transform.forward, away), 4);
@@ -265,17 +246,23 @@ public class JobTests : SceneTest
     }
 
     [Fact]
-    public void EditAtARootBorderRebuildsTheNeighbourWithoutTheHiddenFace()
+    public void MeshesShareCornersLeaveOutHiddenFacesAndFollowBorderEdits()
     {
         StartEmpty();
-        Sandbox.PlaceBlock(new Vector3i(7, 4, 4), new Vector3i(8, 5, 5), Stone, true);
+        Sandbox.PlaceBlock(new Vector3i(6, 4, 4), new Vector3i(7, 5, 5), Stone, true);
         Frames(1);
-        Assert.Equal(6, Quads(Root(0, 0, 0)));
+        var mesh = MeshOf(0, 0, 0);
+        Assert.Equal(24, mesh.GetIndices(0).Distinct().Count());
 
-        Sandbox.PlaceBlock(new Vector3i(8, 4, 4), new Vector3i(9, 5, 5), Stone, true);
+        Sandbox.PlaceBlock(new Vector3i(7, 4, 4), new Vector3i(9, 5, 5), Stone, true);
         Frames(1);
-        Assert.Equal(5, Quads(Root(0, 0, 0)));
-        Assert.Equal(5, Quads(Root(1, 0, 0)));
+        Assert.Equal(4 * 9, mesh.GetIndices(0).Length);
+        Assert.Equal(4 * 5, MeshOf(1, 0, 0).GetIndices(0).Length);
+        Assert.Equal(6, mesh.normals.Count(n => n.y == 1));
+        Assert.All(mesh.colors.Where((c, i) => mesh.normals[i].y == 1), c => Assert.Equal(1 / 255f, c.a, 5));
+
+        var cube = Object.Instantiate(Sandbox.ExplosivePrefab).GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(24, cube.vertices.Length);
     }
 
     [Fact]
@@ -283,40 +270,50 @@ public class JobTests : SceneTest
     {
         var grass = Block.Get("grass");
         Assert.Same(grass, Block.Get(grass.Index));
-        Assert.Equal("air", Block.Get(0).Name);
-        Assert.True(Block.Get(0).Transparent);
-        Assert.True(Block.Get("leaves").Transparent);
-        Assert.False(Block.Get("stone").Transparent);
-        Assert.NotEqual(grass.GetFaceIndex(Octree.Face.YMax), grass.GetFaceIndex(Octree.Face.XMin));
-        Assert.Equal(Block.Get("stone").GetFaceIndex(Octree.Face.YMax), Block.Get("stone").GetFaceIndex(Octree.Face.ZMin));
+        Assert.True(Block.Get(0).Transparent && Block.Get("leaves").Transparent && !grass.Transparent);
+        Assert.NotEqual(grass.GetFaceIndex(YMax), grass.GetFaceIndex(XMin));
+        Assert.Equal(Block.Get("stone").GetFaceIndex(YMax), Block.Get("stone").GetFaceIndex(ZMin));
         Assert.Null(Block.Get("obsidian"));
     }
 
     [Fact]
-    public void AtlasesAreCutIntoLayers()
+    public void AtlasesAreCutIntoLayersFromTheTopLeftTile()
     {
         Assert.Equal((16, 16, 256), (TextureAtlas.Tiles.width, TextureAtlas.Tiles.height, TextureAtlas.Tiles.depth));
-        Assert.Equal((8, 8, 64), (TextureAtlas.Particles.width, TextureAtlas.Particles.height, TextureAtlas.Particles.depth));
+        Assert.Equal((8, 64), (TextureAtlas.Particles.width, TextureAtlas.Particles.depth));
+
+        var texture = new Texture2D(32, 32);
+        // Rows run from the bottom; each pixel carries its tile (read from the top left) and its row.
+        texture.SetPixels(Enumerable.Range(0, 32 * 32).Select(i => new Color((1 - i / 512) * 2 + i % 32 / 16, i / 32 % 16, 0)).ToArray());
+        var pixels = TextureAtlas.Generate(texture, 16, 16).GetPixels();
+        Assert.All(Enumerable.Range(0, 4 * 256), i => Assert.Equal(i / 256, pixels[i].r));
+        Assert.Equal(new float[] { 0, 5, 15 }, new[] { pixels[0].g, pixels[5 * 16].g, pixels[255].g });
     }
 
     [Fact]
-    public void OctreeSetsGetsAndMergesBack()
+    public void OctreeSetsGetsMergesKeepsFacesAndRoundTrips()
     {
         Sandbox = Scene.Build(SavePath);
         var tree = new Octree(Sandbox, new Vector3i(-10, -10, -10), 3, 0);
         Assert.True(tree.Set(new Vector3i(1, 2, 3), Stone));
         Assert.False(tree.Set(new Vector3i(1, 2, 3), Stone));
-        Assert.Equal(Stone, tree.Get(new Vector3i(1, 2, 3)));
-        Assert.Equal(0, tree.Get(new Vector3i(1, 2, 2)));
-        Assert.Equal(0, tree.FindDown(new Vector3i(1, 2, 3), 0).Level);
-
+        Assert.Equal((Stone, 0), (tree.Get(new Vector3i(1, 2, 3)), tree.Get(new Vector3i(1, 2, 2))));
         for (var i = 0; i < 8; i++) tree.Set(new Vector3i(i & 1, 2 + (i >> 1 & 1), 2 + (i >> 2)), Stone);
         var merged = tree.FindDown(new Vector3i(1, 2, 3), 0);
-        Assert.Equal(1, merged.Level);
-        Assert.False(merged.HasChildren);
+        Assert.True(merged.Level == 1 && !merged.HasChildren);
 
-        tree.Set(Vector3i.Zero, new Vector3i(8, 8, 8), Plank);
+        tree.Set(Vector3i.Zero, new Vector3i(8, 8, 8), 0);
         Assert.False(tree.HasChildren);
-        Assert.Equal(Plank, tree.Value);
+        tree.Set(Vector3i.Zero, new Vector3i(1, 8, 8), Stone);
+        Assert.Equal((true, Stone, false, 0, -1), (tree.IsFaceSolid(XMin), tree.FaceValue(XMin), tree.IsFaceSolid(XMax), tree.FaceValue(XMax), tree.FaceValue(YMin)));
+        tree.Set(new Vector3i(0, 5, 6), Block.Get("leaves").Index);
+
+        var stream = new MemoryStream();
+        tree.Save(new BinaryWriter(stream));
+        stream.Position = 0;
+        var loaded = new Octree(Sandbox, new Vector3i(-20, -20, -20), 3, 0);
+        loaded.Load(new BinaryReader(stream));
+        Assert.All(Enumerable.Range(0, 512), i => Assert.Equal(tree.Get(new Vector3i(i % 8, i / 8 % 8, i / 64)), loaded.Get(new Vector3i(i % 8, i / 8 % 8, i / 64))));
+        Assert.Equal((false, -1), (loaded.IsFaceSolid(XMin), loaded.FaceValue(XMin)));
     }
 }

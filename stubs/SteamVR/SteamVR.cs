@@ -1,7 +1,5 @@
-// Stand-in for the SteamVR plugin, written for this project from what its scripts call. There is no VR
-// runtime: the host (the start and the tests) sets each device's class, validity, pressed and touched
-// buttons, touchpad position and trigger; Down and Up compare a frame with the one before; haptic pulses
-// are recorded on the device, as there is nothing to shake.
+// Stand-in for the SteamVR plugin, written for this project. There is no VR runtime: the host sets each
+// device's state, and haptic pulses are recorded on the device.
 using System.Collections.Generic;
 using UnityEngine;
 using Valve.VR;
@@ -40,18 +38,12 @@ public static class SteamVR_Controller
 {
     private static readonly Dictionary<int, Device> _sDevices = new Dictionary<int, Device>();
 
-    /// <summary>
-    /// The one device at this index.
-    /// </summary>
     public static Device Input(int index)
     {
         if (!_sDevices.TryGetValue(index, out var device)) _sDevices[index] = device = new Device((uint)index);
         return device;
     }
 
-    /// <summary>
-    /// Forgets every device, as a new run of the player starts with none.
-    /// </summary>
     internal static void Reset() => _sDevices.Clear();
 
     public class Device

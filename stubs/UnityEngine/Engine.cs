@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine's player loop (namespace UnityEngine), written for this project: the scene
-// and the frame that the engine runs, as plain calls for the host (the start and the tests). Engine is not
-// an engine type; Time and Input are the members of the engine's that the scripts read.
+// Stand-in for the Unity engine's player loop, written for this project: the scene and its frames, run by
+// the host (the start and the tests).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -35,17 +34,12 @@ namespace UnityEngine
             public float Time;
         }
 
-        /// <summary>
-        /// The objects in the scene; prefabs are not among them.
-        /// </summary>
+        // The objects in the scene; prefabs are not among them.
         internal static readonly List<GameObject> scene = new List<GameObject>();
         private static readonly List<Object> _sPending = new List<Object>();
         private static readonly List<Routine> _sRoutines = new List<Routine>();
 
-        /// <summary>
-        /// An object that is not in the scene, for Instantiate to copy: it gets no Awake, Update or
-        /// render calls, only its copies do.
-        /// </summary>
+        // An object outside the scene, for Instantiate to copy: only its copies get Awake, Update and render calls.
         public static GameObject CreatePrefab(string name)
         {
             var prefab = new GameObject(name) { inScene = false };
@@ -53,16 +47,11 @@ namespace UnityEngine
             return prefab;
         }
 
-        /// <summary>
-        /// Presses a key for the next frame.
-        /// </summary>
         public static void PressKey(KeyCode key) => Input.keysDown.Add(key);
 
-        /// <summary>
-        /// Runs one frame: Update on each enabled behaviour of the active objects, the coroutines,
-        /// OnWillRenderObject for each camera on the objects that have a renderer, then the frame's
-        /// destructions.
-        /// </summary>
+        // Runs one frame: Update on each enabled behaviour in the scene, the coroutines,
+        // OnWillRenderObject for each camera on the objects that have a renderer, then the frame's
+        // destructions.
         public static void Step(float deltaTime)
         {
             Time.frameCount++;
@@ -89,10 +78,8 @@ namespace UnityEngine
             DestroyPending();
         }
 
-        /// <summary>
-        /// Closes the player: destroys every object, so that OnDestroy runs, and leaves an empty scene;
-        /// the VR stand-in forgets its devices, as a new run starts with none.
-        /// </summary>
+        // Closes the player: destroys every object, so that OnDestroy runs, and leaves an empty scene; the VR
+        // stand-in forgets its devices, as a new run starts with none.
         public static void Quit()
         {
             foreach (var o in scene.ToArray()) Destroy(o);
@@ -144,10 +131,8 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>
-        /// Copies an object with its children and components; references inside the copy point into
-        /// the copy. The copy is in the scene, and its Awake calls run.
-        /// </summary>
+        // Copies an object with its children and components; references inside the copy point into the copy.
+        // The copy is in the scene, and its Awake calls run.
         internal static GameObject Instantiate(GameObject original)
         {
             var copies = new Dictionary<object, object>();
@@ -174,7 +159,6 @@ namespace UnityEngine
         private static GameObject Clone(GameObject original, Transform parent, Dictionary<object, object> copies)
         {
             var copy = new GameObject(original.name);
-            copy.activeSelf = original.activeSelf;
             copies[original] = copy;
             copies[original.transform] = copy.transform;
             copy.transform.SetParent(parent, false);

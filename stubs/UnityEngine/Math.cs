@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine's math types (namespace UnityEngine), written for this project from what
-// its scripts call. It is not the engine: only the members that src/ uses, behaving as the scripts expect.
+// Stand-in for the Unity engine's math types, written for this project from what its scripts call.
 using System;
 
 namespace UnityEngine
@@ -65,36 +64,26 @@ namespace UnityEngine
             return v + q.w * t + Vector3.Cross(u, t);
         }
 
-        /// <summary>
-        /// The rotation that turns the z axis to <paramref name="forward"/> and the y axis as near to
-        /// <paramref name="upwards"/> as it can.
-        /// </summary>
+        // Turns the z axis to forward by the shortest arc, then about it until the y axis is as near to
+        // upwards as it can be.
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             var f = forward.normalized;
             if (f.magnitude == 0) return identity;
             var r = Vector3.Cross(upwards, f).normalized;
             if (r.magnitude == 0) r = Vector3.Cross(Math.Abs(f.x) < 0.9f ? new Vector3(1, 0, 0) : Vector3.up, f).normalized;
-            var u = Vector3.Cross(f, r);
-            // The rotation matrix has the columns r, u and f.
-            var trace = r.x + u.y + f.z;
-            if (trace > 0)
-            {
-                var s = (float)Math.Sqrt(trace + 1) * 2;
-                return new Quaternion((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, s / 4);
-            }
-            if (r.x > u.y && r.x > f.z)
-            {
-                var s = (float)Math.Sqrt(1 + r.x - u.y - f.z) * 2;
-                return new Quaternion(s / 4, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s);
-            }
-            if (u.y > f.z)
-            {
-                var s = (float)Math.Sqrt(1 + u.y - r.x - f.z) * 2;
-                return new Quaternion((u.x + r.y) / s, s / 4, (f.y + u.z) / s, (f.x - r.z) / s);
-            }
-            var s2 = (float)Math.Sqrt(1 + f.z - r.x - u.y) * 2;
-            return new Quaternion((f.x + r.z) / s2, (f.y + u.z) / s2, s2 / 4, (r.y - u.x) / s2);
+            var turn = Arc(Vector3.forward, f, Vector3.up);
+            return Arc(turn * Vector3.up, Vector3.Cross(f, r), f) * turn;
+        }
+
+        // The shortest turn from unit vector a to unit vector b; half a turn about the given axis when they are opposite.
+        private static Quaternion Arc(Vector3 a, Vector3 b, Vector3 halfTurnAxis)
+        {
+            var c = Vector3.Cross(a, b);
+            var w = 1 + Vector3.Dot(a, b);
+            if (w < 1e-6f) return new Quaternion(halfTurnAxis.x, halfTurnAxis.y, halfTurnAxis.z, 0);
+            var n = (float)Math.Sqrt(c.x * c.x + c.y * c.y + c.z * c.z + w * w);
+            return new Quaternion(c.x / n, c.y / n, c.z / n, w / n);
         }
     }
 
@@ -126,9 +115,6 @@ namespace UnityEngine
         public static float Abs(float f) => Math.Abs(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
 
-        /// <summary>
-        /// The shortest turn from <paramref name="current"/> to <paramref name="target"/>, in -180..180 degrees.
-        /// </summary>
         public static float DeltaAngle(float current, float target)
         {
             var delta = (target - current) % 360;

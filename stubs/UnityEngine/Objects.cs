@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine's object model (namespace UnityEngine), written for this project from what
-// its scripts call: objects, components, behaviours and transforms, kept in the one scene that Engine runs.
-// It is not the engine: no serialisation, physics or rendering.
+// Stand-in for the Unity engine's objects, components and transforms, written for this project.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,9 +13,6 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original) => Engine.Instantiate(original);
 
-        /// <summary>
-        /// Destroys an object or a component at the end of the frame, running OnDestroy.
-        /// </summary>
         public static void Destroy(Object obj) => Engine.Destroy(obj);
 
         public static T FindObjectOfType<T>() where T : Object =>
@@ -38,9 +33,7 @@ namespace UnityEngine
         internal bool inScene = true;
 
         public Transform transform { get; }
-        public bool activeSelf { get; internal set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        internal bool live => inScene && !destroyed && activeInHierarchy;
+        internal bool live => inScene && !destroyed;
 
         public GameObject(string name)
         {
@@ -54,15 +47,6 @@ namespace UnityEngine
         {
             component.gameObject = this;
             components.Add(component);
-        }
-
-        /// <summary>
-        /// Activates or deactivates the object; an object that becomes active gets its pending Awake calls.
-        /// </summary>
-        public void SetActive(bool value)
-        {
-            activeSelf = value;
-            if (live) Engine.AwakeAll(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -90,9 +74,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
 
-        /// <summary>
-        /// The components of type T on this object and every object below it.
-        /// </summary>
         public T[] GetComponentsInChildren<T>() where T : Component =>
             gameObject.components.OfType<T>().Concat(transform.children.SelectMany(c => c.GetComponentsInChildren<T>())).ToArray();
     }
@@ -106,10 +87,8 @@ namespace UnityEngine
     {
         internal bool awoken;
 
-        /// <summary>
-        /// Runs the routine up to its first yield now, then on in later frames: after a null, the next
-        /// frame; after a WaitForSeconds, once that much time has passed.
-        /// </summary>
+        // Runs the routine up to its first yield now, then on in later frames: after a null, the next frame;
+        // after a WaitForSeconds, once that much time has passed.
         public void StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
     }
 
@@ -129,18 +108,12 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
-
+        // The scripts keep the local position (worldPositionStays false).
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            var worldPosition = position;
-            var worldRotation = rotation;
             _parent?.children.Remove(this);
             _parent = parent;
             parent?.children.Add(this);
-            if (!worldPositionStays) return;
-            position = worldPosition;
-            rotation = worldRotation;
         }
 
         public Vector3 position
@@ -158,18 +131,12 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
 
-        /// <summary>
-        /// From this transform's local space to world space.
-        /// </summary>
         public Vector3 TransformPoint(Vector3 point)
         {
             var local = localPosition + localRotation * Vector3.Scale(localScale, point);
             return _parent == null ? local : _parent.TransformPoint(local);
         }
 
-        /// <summary>
-        /// From world space to this transform's local space.
-        /// </summary>
         public Vector3 InverseTransformPoint(Vector3 point)
         {
             if (_parent != null) point = _parent.InverseTransformPoint(point);
@@ -180,9 +147,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        /// <summary>
-        /// The camera that is rendering now, during OnWillRenderObject.
-        /// </summary>
         public static Camera current { get; internal set; }
     }
 }

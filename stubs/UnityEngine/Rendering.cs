@@ -1,7 +1,5 @@
-// Stand-in for the Unity engine's rendering, particle, audio and resource types (namespace UnityEngine),
-// written for this project from what its scripts call. Nothing is drawn or played: meshes, materials,
-// textures and renderers keep what is set on them as data. Resources.Load reads PNG files from Resources/
-// beside the program.
+// Stand-in for the Unity engine's rendering, particle, audio and resource types, written for this project:
+// nothing is drawn or played, only kept as data.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,14 +18,8 @@ namespace UnityEngine
         public Color[] colors = new Color[0];
         private int[] _indices = new int[0];
 
-        public void Clear(bool keepVertexLayout)
-        {
-            vertices = new Vector3[0];
-            normals = new Vector3[0];
-            uv = new Vector2[0];
-            colors = new Color[0];
-            _indices = new int[0];
-        }
+        public void Clear(bool keepVertexLayout) =>
+            (vertices, normals, uv, colors, _indices) = (new Vector3[0], new Vector3[0], new Vector2[0], new Color[0], new int[0]);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => _indices = (int[])indices.Clone();
 
@@ -49,9 +41,7 @@ namespace UnityEngine
         private bool _ownsMaterial;
         private MaterialPropertyBlock _propertyBlock;
 
-        /// <summary>
-        /// The renderer's own material: the first read copies the shared one, as the engine does.
-        /// </summary>
+        // The renderer's own material: the first read copies the shared one, as the engine does.
         public Material material
         {
             get
@@ -125,9 +115,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        /// <summary>
-        /// A texture whose pixels run in rows from the bottom to the top, as the engine gives them.
-        /// </summary>
+        // A texture whose pixels run in rows from the bottom to the top, as the engine gives them.
         public Texture2D(int width, int height)
         {
             this.width = width;
@@ -153,9 +141,6 @@ namespace UnityEngine
 
     public static class Resources
     {
-        /// <summary>
-        /// Loads Resources/&lt;path&gt;.png beside the program as a Texture2D, or null.
-        /// </summary>
         public static T Load<T>(string path) where T : Object
         {
             var file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".png");
@@ -185,9 +170,6 @@ namespace UnityEngine
 
     public class AudioClip : Object { }
 
-    /// <summary>
-    /// Plays nothing: there is no sound device.
-    /// </summary>
     public class AudioSource : Behaviour
     {
         public float pitch = 1;

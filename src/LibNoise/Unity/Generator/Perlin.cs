@@ -1,54 +1,23 @@
 /*
- * Fractal gradient noise, written for this project from what Sandbox.GenerateWorld calls: the octaves are
- * summed, octave k sampled at frequency x lacunarity^k with amplitude persistence^k. The seed picks the
- * field, and the quality picks the curve that blends between lattice points.
+ * Fractal gradient noise, written for this project from what Sandbox.GenerateWorld calls: octave k is
+ * sampled at frequency x lacunarity^k with amplitude persistence^k; the seed picks the field.
  */
 using System;
 
 namespace LibNoise.Unity.Generator
 {
-    public class Perlin
+    public class Perlin(double frequency, double lacunarity, double persistence, int octaves, int seed, QualityMode quality)
     {
-        private readonly double _frequency;
-        private readonly double _lacunarity;
-        private readonly double _persistence;
-        private readonly int _octaveCount;
-        private readonly int _seed;
-        private readonly QualityMode _quality;
-
-        public Perlin(double frequency, double lacunarity, double persistence, int octaves, int seed, QualityMode quality)
-        {
-            _frequency = frequency;
-            _lacunarity = lacunarity;
-            _persistence = persistence;
-            _octaveCount = octaves;
-            _seed = seed;
-            _quality = quality;
-        }
-
         public double GetValue(double x, double y, double z)
         {
-            var value = 0.0;
-            var amplitude = 1.0;
-            x *= _frequency;
-            y *= _frequency;
-            z *= _frequency;
-            for (var k = 0; k < _octaveCount; k++)
-            {
-                value += GradientNoise(x, y, z, _seed + k) * amplitude;
-                x *= _lacunarity;
-                y *= _lacunarity;
-                z *= _lacunarity;
-                amplitude *= _persistence;
-            }
+            double value = 0, amplitude = 1, f = frequency;
+            for (var k = 0; k < octaves; k++, f *= lacunarity, amplitude *= persistence)
+                value += GradientNoise(x * f, y * f, z * f, seed + k) * amplitude;
             return value;
         }
 
-        /// <summary>
-        /// One octave: the gradients at the eight corners of the lattice cell around the point, each
-        /// dotted with the offset to the point, blended along each axis.
-        /// </summary>
-        private double GradientNoise(double x, double y, double z, int seed)
+        // One octave: the eight corner gradients of the lattice cell, dotted with the offset and blended.
+        private double GradientNoise(double x, double y, double z, int octaveSeed)
         {
             var x0 = (int)Math.Floor(x);
             var y0 = (int)Math.Floor(y);
@@ -61,28 +30,15 @@ namespace LibNoise.Unity.Generator
             {
                 int i = corner & 1, j = (corner >> 1) & 1, k = (corner >> 2) & 1;
                 var weight = (i == 0 ? 1 - sx : sx) * (j == 0 ? 1 - sy : sy) * (k == 0 ? 1 - sz : sz);
-                result += weight * Gradient(x0 + i, y0 + j, z0 + k, seed, fx - i, fy - j, fz - k);
+                result += weight * Gradient(x0 + i, y0 + j, z0 + k, octaveSeed, fx - i, fy - j, fz - k);
             }
             return result;
         }
 
-        private double Blend(double t)
-        {
-            switch (_quality)
-            {
-                case QualityMode.Low:
-                    return t;
-                case QualityMode.Medium:
-                    return t * t * (3 - 2 * t);
-                default:
-                    return t * t * t * (t * (t * 6 - 15) + 10);
-            }
-        }
+        private double Blend(double t) =>
+            quality == QualityMode.Low ? t : quality == QualityMode.Medium ? t * t * (3 - 2 * t) : t * t * t * (t * (t * 6 - 15) + 10);
 
-        /// <summary>
-        /// Dots the offset with the lattice point's gradient, one of the twelve directions to the edges
-        /// of a cube, picked by hashing the point with the seed.
-        /// </summary>
+        // Dots the offset with the point's gradient, one of twelve cube edge directions picked by a hash.
         private static double Gradient(int x, int y, int z, int seed, double dx, double dy, double dz)
         {
             unchecked
@@ -91,21 +47,10 @@ namespace LibNoise.Unity.Generator
                 h ^= h >> 15;
                 h *= 0x2C1B3C6Du;
                 h ^= h >> 13;
-                switch (h % 12)
-                {
-                    case 0: return dx + dy;
-                    case 1: return -dx + dy;
-                    case 2: return dx - dy;
-                    case 3: return -dx - dy;
-                    case 4: return dx + dz;
-                    case 5: return -dx + dz;
-                    case 6: return dx - dz;
-                    case 7: return -dx - dz;
-                    case 8: return dy + dz;
-                    case 9: return -dy + dz;
-                    case 10: return dy - dz;
-                    default: return -dy - dz;
-                }
+                // 0-3: dx and dy, 4-7: dx and dz, 8-11: dy and dz; bit 0 flips the first, bit 1 the second.
+                var g = h % 12;
+                double first = g < 8 ? dx : dy, second = g < 4 ? dy : dz;
+                return ((g & 1) == 0 ? first : -first) + ((g & 2) == 0 ? second : -second);
             }
         }
     }
