@@ -35,7 +35,7 @@ public abstract class SceneTest : IDisposable
         Sandbox.PlaceBlock(Vector3i.Zero, new Vector3i(64, 16, 64), 0, true);
     }
 
-    // Starts on an empty world past the first controller scan; returns the first controller, the Device.
+    // Starts on an empty world past the first controller scan; returns the first controller, whose input is Device.
     protected SteamVR_TrackedObject StartWithWands()
     {
         StartEmpty();

@@ -34,7 +34,7 @@ namespace UnityEngine
             public float Time;
         }
 
-        // The objects in the scene; prefabs are not among them.
+        // The objects in the scene; prefabs and destroyed objects are not among them.
         internal static readonly List<GameObject> scene = new List<GameObject>();
         private static readonly List<Object> _sPending = new List<Object>();
         private static readonly List<Routine> _sRoutines = new List<Routine>();
@@ -67,7 +67,7 @@ namespace UnityEngine
             }
 
             var rendered = scene.Where(o => o.components.Any(c => c is Renderer)).ToArray();
-            foreach (var camera in scene.Where(o => o.live).SelectMany(o => o.components).OfType<Camera>().Where(c => c.enabled).ToArray())
+            foreach (var camera in scene.SelectMany(o => o.components).OfType<Camera>().Where(c => c.enabled).ToArray())
             {
                 Camera.current = camera;
                 foreach (var behaviour in Behaviours(rendered)) Call(behaviour, "OnWillRenderObject");
@@ -91,7 +91,7 @@ namespace UnityEngine
         }
 
         private static IEnumerable<MonoBehaviour> Behaviours(GameObject[] objects) =>
-            objects.Where(o => o.live).SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray().Where(b => b.enabled && b.awoken && !b.destroyed);
+            objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray().Where(b => b.enabled && b.awoken && !b.destroyed);
 
         private static void Call(object target, string method)
         {

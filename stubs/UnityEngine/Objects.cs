@@ -16,7 +16,7 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Engine.Destroy(obj);
 
         public static T FindObjectOfType<T>() where T : Object =>
-            Engine.scene.Where(o => o.live).SelectMany(o => o.components).OfType<T>().FirstOrDefault(c => !c.destroyed);
+            Engine.scene.SelectMany(o => o.components).OfType<T>().FirstOrDefault(c => !c.destroyed);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
