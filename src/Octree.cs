@@ -429,7 +429,7 @@ public class Octree {
       var value = _faceValues[i];
       if ((faceMask & (1 << i)) == 0 || value < 1) continue;
 
-      faceMask &= 0x3F ^ (1 << (i & 31));
+      faceMask &= 0x3F ^ (1 << i);
       var adj = _adjacent[i];
       if (adj != null && adj.IsFaceSolid(Opposite((Face) i))) continue;
 
@@ -461,7 +461,6 @@ public class Octree {
 
   public void Load(BinaryReader reader) {
     if (!reader.ReadBoolean()) {
-      bool _;
       SetInternal(Min, Max, reader.ReadInt32(), out _);
       return;
     }
