@@ -146,11 +146,10 @@ public class Explosive : MonoBehaviour
 
         if (!_thrown)
         {
-            var oldPos = transform.position;
             // Velocity comes from the change in position since the last frame; moving 0.1 in a
             // 0.02 s frame gives 5 units/s.
             _velocity = (transform.position - _lastPos)/Time.deltaTime;
-            _lastPos = oldPos;
+            _lastPos = transform.position;
             return;
         }
 
