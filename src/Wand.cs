@@ -139,7 +139,7 @@ public class Wand : MonoBehaviour
         } while (_curMode == Mode.Raycast && _removing);
         float blockToWorld = 1.0f / (1 << _sandbox.Level);
         _preview.transform.localPosition = ((max + min) * 0.5f) * blockToWorld;
-        _preview.transform.localScale = (((max - min) * 1.0f + Vector3.one * 0.125f)) * blockToWorld;
+        _preview.transform.localScale = ((max - min) * 1.0f + Vector3.one * 0.125f) * blockToWorld;
     }
 
     private void WhileNotDragging(Vector3i pos)
