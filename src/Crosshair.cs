@@ -24,7 +24,7 @@ public class Crosshair : MonoBehaviour
         var camTrans = cam.transform;
         // The offset points from the camera to the marker, so the marker's forward axis points
         // away from the viewer.
-        var camPos = transform.position - camTrans.position;
-        transform.rotation = Quaternion.LookRotation(camPos, camTrans.up);
+        var offset = transform.position - camTrans.position;
+        transform.rotation = Quaternion.LookRotation(offset, camTrans.up);
     }
 }
