@@ -91,7 +91,7 @@ namespace UnityEngine
         }
 
         private static IEnumerable<MonoBehaviour> Behaviours(GameObject[] objects) =>
-            objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray().Where(b => b.enabled && b.awoken && !b.destroyed);
+            objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray().Where(b => b.enabled && b.awoken);
 
         private static void Call(object target, string method)
         {

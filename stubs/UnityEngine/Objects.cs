@@ -16,7 +16,7 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Engine.Destroy(obj);
 
         public static T FindObjectOfType<T>() where T : Object =>
-            Engine.scene.SelectMany(o => o.components).OfType<T>().FirstOrDefault(c => !c.destroyed);
+            Engine.scene.SelectMany(o => o.components).OfType<T>().FirstOrDefault();
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -33,7 +33,6 @@ namespace UnityEngine
         internal bool inScene = true;
 
         public Transform transform { get; }
-        internal bool live => inScene && !destroyed;
 
         public GameObject(string name)
         {
@@ -58,7 +57,7 @@ namespace UnityEngine
                     if (GetComponent(t) == null) AddComponent(t);
             var component = (Component)Activator.CreateInstance(type);
             Attach(component);
-            if (live) Engine.Awake(component);
+            if (inScene) Engine.Awake(component);
             return component;
         }
 
